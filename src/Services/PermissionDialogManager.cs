@@ -242,7 +242,7 @@ public class PermissionDialogManager : IDisposable
     /// <summary>
     /// Create a styled button for dialogs with consistent styling
     /// </summary>
-    private Button CreateDialogButton(string text, Color normalColor, Color hoverColor, double width = 90, double height = 35)
+    internal static Button CreateDialogButton(string text, Color normalColor, Color hoverColor, double width = 90, double height = 35)
     {
         // Width and height are fixed, so long captions may clip; the background is later swapped
         // between the two brushes.

@@ -32,6 +32,11 @@ namespace AlreVik.Desktop.Views
         /// </summary>
         private volatile bool _operationInProgress = false;
 
+        /// <summary>
+        /// True while this view runs an operation; the main window reads it for Home.
+        /// </summary>
+        public bool IsOperationInProgress => _operationInProgress;
+
         // Constants
         private const string DEFAULT_INSTALLER_URL = "https://downloads.example/launcher/client.zip";
 

@@ -42,6 +42,11 @@ namespace AlreVik.Desktop.Views
         /// completion and completion detection.
         /// </summary>
         private volatile bool _operationInProgress; // Prevent concurrent operations - volatile for cross-thread visibility
+
+        /// <summary>
+        /// True while this view runs an operation; the main window reads it for Home.
+        /// </summary>
+        public bool IsOperationInProgress => _operationInProgress;
         
         // Official update server
         private const string DEFAULT_UPDATE_URL = "https://updates.example/patch/client-patch.zip";
