@@ -137,7 +137,7 @@ public class LargeFileHttpClient : IDisposable
         await using var body = await response.Content.ReadAsStreamAsync(cancellationToken);
         var buffer = new byte[81920];
         var clock = Stopwatch.StartNew();
-        var lastReport = TimeSpan.MinValue;
+        var lastReport = TimeSpan.FromSeconds(-1);
         long receivedThisAttempt = 0;
 
         while (true)

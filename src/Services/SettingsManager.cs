@@ -26,7 +26,7 @@ namespace AlreVik.Desktop.Services
         {
             // Determine AppData folder on first initialization
             var baseFolder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 "AlreVik"
             );
 

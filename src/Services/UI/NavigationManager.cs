@@ -9,7 +9,10 @@ namespace AlreVik.Desktop.Services.UI
     public class NavigationManager
     {
         private readonly UIComponentFactory _uiFactory;
-        private Panel? _contentPanel;
+        /// <summary>
+        /// Fills the content panel, so a view taller than the window scrolls.
+        /// </summary>
+        private ScrollViewer? _contentScroller;
         private Button?[] _navigationButtons = new Button?[0];
 
         public NavigationManager(UIComponentFactory uiFactory)
@@ -26,7 +29,8 @@ namespace AlreVik.Desktop.Services.UI
         public void Initialize(Panel contentPanel, Button homeButton, Button updaterButton, Button installerButton,
             Button settingsButton, Button lotsButton, Button codeButton)
         {
-            _contentPanel = contentPanel;
+            _contentScroller = new ScrollViewer();
+            contentPanel.Children.Add(_contentScroller);
             HomeButton = homeButton;
             _navigationButtons = new Button?[] { homeButton, updaterButton, installerButton, settingsButton, lotsButton, codeButton };
         }
@@ -36,14 +40,10 @@ namespace AlreVik.Desktop.Services.UI
         /// </summary>
         public void ShowView(Control content, Button? activeButton)
         {
-            if (_contentPanel == null)
+            if (_contentScroller == null)
                 return;
 
-            if (!_contentPanel.Children.Contains(content))
-            {
-                _contentPanel.Children.Clear();
-                _contentPanel.Children.Add(content);
-            }
+            _contentScroller.Content = content;
 
             foreach (var button in _navigationButtons.Where(button => button != null))
                 _uiFactory.SetNavigationButtonActive(button!, button == activeButton);
