@@ -60,8 +60,8 @@ public class InstallationController : IDisposable
 
     /// <summary>
     /// Downloads the archive at url and installs it under the game path, or updates the client
-    /// found there in place. The result is also reported through StateChanged and
-    /// OperationCompleted.
+    /// found there in place. The result is also reported through StateChanged and, unless the
+    /// operation was cancelled, OperationCompleted.
     /// </summary>
     public async Task<UpdateResult> StartInstallationAsync(string url, OperationType operationType)
     {
@@ -134,9 +134,14 @@ public class InstallationController : IDisposable
             SetState(InstallationState.Completed);
             OperationCompleted?.Invoke(this, new InstallationCompletedEventArgs { Success = true, Message = $"{what} complete! You can now click PLAY to start the game." });
         }
+        else if (result.ErrorType == UpdateErrorType.Cancelled)
+        {
+            // The Cancelled state is the whole report: the views show their own cancelled status.
+            SetState(InstallationState.Cancelled, result);
+        }
         else
         {
-            SetState(result.ErrorType == UpdateErrorType.Cancelled ? InstallationState.Cancelled : InstallationState.Failed, result);
+            SetState(InstallationState.Failed, result);
             OperationCompleted?.Invoke(this, new InstallationCompletedEventArgs { Success = false, Message = result.ErrorMessage ?? $"{what} failed" });
         }
         return result;

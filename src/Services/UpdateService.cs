@@ -126,6 +126,8 @@ public class UpdateService : IDisposable
         catch (Exception ex)
         {
             CleanupTempFile(tempFilePath);
+            if (ex is OperationCanceledException)
+                throw;
             return DownloadResult.CreateError($"Download failed: {ex.Message}");
         }
     }
