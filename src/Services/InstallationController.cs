@@ -130,8 +130,10 @@ public class InstallationController : IDisposable
         var what = operationType == OperationType.Install ? "Installation" : "Update";
         if (result.Success)
         {
-            _saveSettingsCallback?.Invoke();
+            // The views leave their in-progress state on Completed, so the refresh that the save
+            // callback brings finds the new client.
             SetState(InstallationState.Completed);
+            _saveSettingsCallback?.Invoke();
             OperationCompleted?.Invoke(this, new InstallationCompletedEventArgs { Success = true, Message = $"{what} complete! You can now click PLAY to start the game." });
         }
         else if (result.ErrorType == UpdateErrorType.Cancelled)
