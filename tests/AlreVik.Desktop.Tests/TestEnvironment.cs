@@ -1,11 +1,15 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using AlreVik.Stubs;
 using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(AlreVik.Desktop.Tests.TestEnvironment))]
+// Tests share the process environment (HOME, ALREVIK_SERVER_URL) and the temp folder.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AlreVik.Desktop.Tests;
 
@@ -25,6 +29,7 @@ public static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("USERPROFILE", Home);
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Home, true); } catch (IOException) { } };
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
@@ -59,5 +64,31 @@ public static class TestEnvironment
         var server = new StubGameServer(dataFolder, port);
         server.Start();
         return server;
+    }
+
+    /// <summary>
+    /// A stand-in client executable in the folder: a script that writes its arguments to
+    /// launch-args.txt beside it and runs until ended.
+    /// </summary>
+    public static string WriteClient(string folder)
+    {
+        Directory.CreateDirectory(folder);
+        var executable = Path.Combine(folder, "FreeSO.exe");
+        File.WriteAllText(executable, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/launch-args.txt\"\nwhile true; do sleep 1; done\n");
+        File.SetUnixFileMode(executable, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return executable;
+    }
+
+    /// <summary>
+    /// Writes a zip with the given entries; random padding keeps it over UpdateService's 1 KB floor.
+    /// </summary>
+    public static void WriteZip(string zipPath, params (string Name, string Content)[] entries)
+    {
+        using var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+        foreach (var (name, content) in entries.Append(("XSO Client/padding.bin", Convert.ToBase64String(RandomNumberGenerator.GetBytes(4096)))))
+        {
+            using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+            writer.Write(content);
+        }
     }
 }
