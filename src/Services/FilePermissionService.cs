@@ -22,7 +22,7 @@ public class FilePermissionService
     /// Ends the running client processes started from the game folder or below it. True when it
     /// ended any.
     /// </summary>
-    public async Task<bool> KillLockingProcessesAsync(string gamePath)
+    public async Task<bool> KillLockingProcessesAsync(string? gamePath)
     {
         var killedAny = false;
         foreach (var process in FilePermissionManager.GetClientProcesses(gamePath))

@@ -15,7 +15,7 @@ public class GameService
     /// <summary>
     /// The full path of the client executable in the folder, or null when it is not there.
     /// </summary>
-    public string? GetGameExecutablePath(string clientFolder)
+    public string? GetGameExecutablePath(string? clientFolder)
     {
         if (string.IsNullOrEmpty(clientFolder))
             return null;
@@ -32,7 +32,7 @@ public class GameService
     {
         try
         {
-            var clientFolder = PathUtilities.FindXSOClientPath(settings?.GamePath, 5);
+            var clientFolder = PathUtilities.FindXSOClientPath(settings.GamePath, 5);
             var executable = GetGameExecutablePath(clientFolder);
             if (executable == null)
                 return false;

@@ -76,7 +76,7 @@ public class InstallationController : IDisposable
             StatusUpdateRequested?.Invoke(this, isInstall ? "Preparing installation..." : "Preparing update...");
 
             var gamePath = _settings.GamePath;
-            string targetPath;
+            string? targetPath;
             ExtractionStrategy strategy;
             if (isInstall)
             {

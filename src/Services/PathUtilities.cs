@@ -18,7 +18,7 @@ public static class PathUtilities
     /// <summary>
     /// True when the folder exists and holds the client executable.
     /// </summary>
-    public static bool IsValidXSOClientPath(string path)
+    public static bool IsValidXSOClientPath(string? path)
     {
         return !string.IsNullOrEmpty(path)
             && Directory.Exists(path)
@@ -29,7 +29,7 @@ public static class PathUtilities
     /// Returns root when it is a client folder, else the shallowest client folder below it, no
     /// deeper than maxDepth levels. Folders that cannot be read are skipped. Null when none.
     /// </summary>
-    public static string? FindXSOClientPath(string root, int maxDepth)
+    public static string? FindXSOClientPath(string? root, int maxDepth)
     {
         if (string.IsNullOrEmpty(root) || !Directory.Exists(root))
             return null;

@@ -88,7 +88,7 @@ public class ServerStatusService
     /// <summary>
     /// The lot's image bytes, or null when it has none or the server cannot be read.
     /// </summary>
-    public async Task<byte[]> GetLotImageDataAsync(string lotId)
+    public async Task<byte[]?> GetLotImageDataAsync(string lotId)
     {
         try
         {
