@@ -33,7 +33,6 @@ public class InstallationController : IDisposable
 
     private readonly LauncherSettings _settings;
     private readonly Action? _saveSettingsCallback;
-    private readonly FilePermissionService _permissionService;
     private readonly UpdateService _updateService;
     private CancellationTokenSource? _cancellation;
     private bool _disposed;
@@ -45,11 +44,14 @@ public class InstallationController : IDisposable
     public event EventHandler<ExtractionProgressEventArgs>? ExtractionProgress;
     public event EventHandler<RetryAttemptEventArgs>? RetryAttempt;
 
+    /// <summary>
+    /// permissionService is the views' own; recovery actions such as closing programs run through
+    /// it there, so the controller keeps no copy.
+    /// </summary>
     public InstallationController(LauncherSettings settings, Action? saveSettingsCallback, GameService gameService, FilePermissionService permissionService)
     {
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
         _saveSettingsCallback = saveSettingsCallback;
-        _permissionService = permissionService;
         _updateService = new UpdateService(settings, gameService);
         _updateService.DownloadProgress += OnDownloadProgress;
         _updateService.ExtractionProgress += OnExtractionProgress;
