@@ -107,11 +107,11 @@ namespace AlreVik.Desktop.Models
             
             if (EstimatedTimeRemaining > TimeSpan.Zero)
             {
-                // The TimeSpan "h" specifier is only the hours component (0–23). Whole days are
-                // not part of the text.
+                // Whole hours are counted from TotalHours, so days are part of the text: 25 hours
+                // reads "25:00:00".
                 if (EstimatedTimeRemaining.TotalHours >= 1)
                 {
-                    status += $" - ETA: {EstimatedTimeRemaining:h\\:mm\\:ss}";
+                    status += $" - ETA: {(int)EstimatedTimeRemaining.TotalHours}:{EstimatedTimeRemaining:mm\\:ss}";
                 }
                 else
                 {

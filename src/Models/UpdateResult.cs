@@ -216,12 +216,13 @@ public class UpdateResult
     /// </summary>
     public static UpdateResult CreateDiskSpaceError(string path, long requiredBytes, long availableBytes)
     {
-        // Integer division truncates to whole MB on each side before subtracting. For example,
-        // 3,500,000 required and 1,200,000 available give 3 MB and 1 MB, a 2 MB shortfall. If
-        // available is at least the required size, the shortfall is zero or negative.
-        var requiredMB = requiredBytes / (1024 * 1024);
+        // The required size and the shortfall are rounded up to whole MB and the available size
+        // down, so a real shortfall is never shown as 0 MB. For example, 3.9 MB required and
+        // 3.1 MB available give 4 MB, 3 MB and a 1 MB shortfall. If available is at least the
+        // required size, the shortfall is zero or negative.
+        var requiredMB = (requiredBytes + 1024 * 1024 - 1) / (1024 * 1024);
         var availableMB = availableBytes / (1024 * 1024);
-        var shortfallMB = requiredMB - availableMB;
+        var shortfallMB = (requiredBytes - availableBytes + 1024 * 1024 - 1) / (1024 * 1024);
 
         return new UpdateResult
         {

@@ -282,9 +282,11 @@ namespace AlreVik.Desktop.Services
         /// </summary>
         public async Task<bool> HandleWindowResizeAsync()
         {
-            // Unlike HandleWindowResize below, this skips the ShouldHandleResize check and does
-            // not rebuild the UI factory after a scaling change.
-            return await _windowManager.HandleWindowResize();
+            // Unlike HandleWindowResize below, this skips the ShouldHandleResize check.
+            var scalingChanged = await _windowManager.HandleWindowResize();
+            if (scalingChanged)
+                _uiFactory = new UIComponentFactory(_windowManager.CurrentScaling);
+            return scalingChanged;
         }
 
         /// <summary>
@@ -329,11 +331,10 @@ namespace AlreVik.Desktop.Services
         /// </summary>
         public InstallationController CreateInstallationController()
         {
-            // The controller gets the private SaveSettings, which swallows save errors, so a
-            // failed save is never reported to the controller.
+            // The controller saves through SettingsManager directly, so a failed save reaches it.
             return new InstallationController(
                 SettingsManager.Settings,
-                SaveSettings,
+                SettingsManager.SaveSettings,
                 _gameService,
                 _filePermissionService);
         }

@@ -52,8 +52,8 @@ public class ExtractionService
     // ENHANCED: Better progress control to prevent racing and 100% issues
     private volatile bool _stopProgressReporting = false;
     /// <summary>
-    /// Both flags are only changed under _progressLock. Once set, this flag suppresses all further
-    /// progress for the run and stops the entry loop.
+    /// Both flags are only changed under _progressLock. Once set, this flag stops the entry loop and
+    /// no further progress is posted for the run; reports already posted are still delivered.
     /// </summary>
     private volatile bool _extractionCompleted = false;
 
@@ -69,8 +69,7 @@ public class ExtractionService
     /// </summary>
     public void StopProgressReporting()
     {
-        // Setting the flag also makes the entry loop break before its next entry. Entries not yet
-        // written stay unwritten, and ExtractFileAsync still reports success.
+        // Only the reports stop; the entry loop goes on until every entry is written.
         lock (_progressLock)
         {
             _stopProgressReporting = true;
@@ -104,15 +103,14 @@ public class ExtractionService
                 _extractionCompleted = false;
             }
 
-            // Progress<T> posts each report asynchronously. The flags are checked again here, at
-            // delivery time, so reports queued before a stop or completion are dropped rather than
-            // shown late.
+            // Progress<T> posts each report asynchronously. The stop flag is checked again here, at
+            // delivery time, so reports queued before a stop are dropped rather than shown late.
+            // Completion is set before the final report is posted, so it must not drop that report.
             var progress = new Progress<ExtractionProgressEventArgs>(p => 
             {
-                // ENHANCED: Check both flags to prevent extra progress reports
                 lock (_progressLock)
                 {
-                    if (!_stopProgressReporting && !_extractionCompleted)
+                    if (!_stopProgressReporting)
                     {
                         ExtractionProgress?.Invoke(this, p);
                     }
@@ -129,7 +127,7 @@ public class ExtractionService
         catch (InvalidDataException ex)
         {
             // Only malformed archive data lands here. Write failures for single entries surface as
-            // IOException from the retry path instead.
+            // their own exception from the retry path instead.
             return UpdateResult.CreateCorruptionError($"Archive is corrupted: {ex.Message}");
         }
         catch (UnauthorizedAccessException ex)
@@ -192,12 +190,11 @@ public class ExtractionService
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            // ENHANCED: Check both flags to prevent processing after completion
+            // Only this run's own completion ends the loop; StopProgressReporting silences reports
+            // but leaves the remaining entries to be written.
             lock (_progressLock)
             {
-                // This also reacts to StopProgressReporting called from outside the run, not only
-                // to this run's own completion.
-                if (_stopProgressReporting || _extractionCompleted)
+                if (_extractionCompleted)
                     break; // Exit extraction loop if we're done
             }
 
@@ -597,7 +594,7 @@ public class ExtractionService
         
         // There are at most three attempts. The when filters let the first two access or IO
         // failures retry after 100ms or 500ms. A third failure of any kind reaches the general
-        // catch, which returns false.
+        // catch, which rethrows it so ExtractFileAsync's disk-space and corruption handlers see it.
         while (retryCount < 3)
         {
             try
@@ -646,7 +643,7 @@ public class ExtractionService
                 // SIMPLIFIED: Retry for non-critical errors
                 if (retryCount >= 2)
                 {
-                    return false; // Final failure
+                    throw; // Final failure
                 }
                 
                 retryCount++;
@@ -732,6 +729,14 @@ public class ExtractionService
         // UpdateInPlace and ExtractBothFolders are set here, but the path logic reaches the
         // TargetIsXSOClientFolder branch first. OverwriteExisting turns off the duplicate-folder
         // skip and replaces existing files.
+        // A stop or completion left over from an earlier run would otherwise end this one at its
+        // first entry.
+        lock (_progressLock)
+        {
+            _stopProgressReporting = false;
+            _extractionCompleted = false;
+        }
+
         var strategy = new ExtractionStrategy
         {
             RemoveRootPrefix = true,        // Remove XSO Client/ prefix from extracted files - THIS IS KEY

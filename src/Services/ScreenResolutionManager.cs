@@ -41,12 +41,13 @@ public static class ScreenResolutionManager
             if (currentScreen != null)
             {
                 // Working area excludes the taskbar, so the 75% margin is measured against usable
-                // space.
+                // space. It is in physical pixels, so it is divided by the scaling to give the
+                // device-independent units of the window's size.
                 var workingArea = currentScreen.WorkingArea;
                 
                 // Calculate optimal size with margin (75% of screen working area)
-                var maxWidth = workingArea.Width * 0.75;
-                var maxHeight = workingArea.Height * 0.75;
+                var maxWidth = workingArea.Width / currentScreen.Scaling * 0.75;
+                var maxHeight = workingArea.Height / currentScreen.Scaling * 0.75;
                 
                 // Ensure we don't exceed reasonable limits
                 var optimalWidth = Math.Max(1000, Math.Min(1600, maxWidth));
@@ -165,21 +166,21 @@ public static class ScreenResolutionManager
             var currentScreen = window.Screens.ScreenFromWindow(window);
             if (currentScreen != null)
             {
-                // Working area values are in physical pixels while windowSize comes in as passed,
-                // so centering only matches exactly at scaling 1.0.
+                // Working area values are in physical pixels while windowSize is in
+                // device-independent units, so the size is multiplied by the screen's scaling.
                 var workingArea = currentScreen.WorkingArea;
                 
                 // Center on the window's current screen's working area (excluding taskbar)
-                var centerX = (int)(workingArea.X + (workingArea.Width - windowSize.Width) / 2);
-                // Example: area 0,0,1920x1040 and size 1200x800 gives 360,120.
-                var centerY = (int)(workingArea.Y + (workingArea.Height - windowSize.Height) / 2);
+                var centerX = (int)(workingArea.X + (workingArea.Width - windowSize.Width * currentScreen.Scaling) / 2);
+                // Example: area 0,0,1920x1040, scaling 1.0 and size 1200x800 gives 360,120.
+                var centerY = (int)(workingArea.Y + (workingArea.Height - windowSize.Height * currentScreen.Scaling) / 2);
                 
                 // Ensure the window doesn't go off screen
-                centerX = Math.Max(0, centerX);
-                // Only the top-left edge is clamped to 0; a window larger than the area can still
-                // extend past the right or bottom edge. On a screen with negative coordinates the
-                // clamp moves it to 0.
-                centerY = Math.Max(0, centerY);
+                centerX = Math.Max(workingArea.X, centerX);
+                // Only the top-left edge is clamped to the working area's corner, which may be
+                // negative on a screen left of or above the primary; a window larger than the area
+                // can still extend past the right or bottom edge.
+                centerY = Math.Max(workingArea.Y, centerY);
                 
                 return new PixelPoint(centerX, centerY);
             }

@@ -152,7 +152,10 @@ namespace AlreVik.Desktop.Services
                 {
                     _settings = CreateDefaultSettings();
 
-                    try { SaveSettings(); } catch (Exception e2) { }
+                    // A file that is there but could not be read, such as one locked by another
+                    // process, is not overwritten with the defaults.
+                    if (!File.Exists(_settingsPath))
+                        try { SaveSettings(); } catch (Exception e2) { }
                 }
             }
         }
@@ -187,13 +190,9 @@ namespace AlreVik.Desktop.Services
                     // the real file untouched.
                     File.WriteAllText(tempPath, json);
 
-                    // Replace original
-                    if (File.Exists(_settingsPath))
-                        File.Delete(_settingsPath);
-
-                    // Deleting and then moving is two steps; a crash between them leaves only the
-                    // .tmp file.
-                    File.Move(tempPath, _settingsPath);
+                    // Replace original in one step, so a crash leaves either the old file or the
+                    // new one in place.
+                    File.Move(tempPath, _settingsPath, true);
 
                     // Verify
                     if (File.Exists(_settingsPath))

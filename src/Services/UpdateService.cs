@@ -81,7 +81,8 @@ public class UpdateService : IDisposable
 
             await _gameService.FixUnixDirectoriesAsync(targetPath);
             
-            await Task.Delay(500, cancellationToken);
+            // The update is done, so a cancel arriving now no longer turns it into a cancellation.
+            await Task.Delay(500);
             StopProgressReporting();
 
             return UpdateResult.CreateSuccess();
@@ -119,7 +120,11 @@ public class UpdateService : IDisposable
 
             var fileInfo = new FileInfo(tempFilePath);
             if (fileInfo.Length < 1024) // Less than 1KB is likely an error
+            {
+                fileStream.Dispose();
+                CleanupTempFile(tempFilePath);
                 return DownloadResult.CreateError($"Download file is too small ({fileInfo.Length} bytes)");
+            }
 
             return DownloadResult.CreateSuccess(tempFilePath, fileInfo.Length);
         }

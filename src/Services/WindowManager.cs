@@ -28,6 +28,11 @@ namespace AlreVik.Desktop.Services
         /// </summary>
         private DateTime _lastResizeTime = DateTime.MinValue;
         private bool _disposed = false;
+        /// <summary>
+        /// The size last seen while the window was not maximized; saved in place of the maximized
+        /// size, so un-maximizing after a restart gives the normal size back.
+        /// </summary>
+        private Size _normalSize;
 
         /// <summary>
         /// Arguments are the old scaling, the new scaling and the clamped size that produced the
@@ -41,6 +46,11 @@ namespace AlreVik.Desktop.Services
         public WindowManager(Window window)
         {
             _window = window ?? throw new ArgumentNullException(nameof(window));
+            _window.PropertyChanged += (s, e) =>
+            {
+                if (_window.WindowState == WindowState.Normal && (e.Property == Window.WidthProperty || e.Property == Window.HeightProperty))
+                    _normalSize = new Size(_window.Width, _window.Height);
+            };
         }
 
         /// <summary>
@@ -201,12 +211,13 @@ namespace AlreVik.Desktop.Services
         {
             try
             {
-                // The size and position are read as they are now; when maximized these are the
-                // maximized values.
+                // The position is read as it is now; when maximized the size is the last normal
+                // one, not the maximized one.
+                var maximized = _window.WindowState == WindowState.Maximized;
                 var settings = new SavedWindowState
                 {
-                    Width = _window.Width,
-                    Height = _window.Height,
+                    Width = maximized ? _normalSize.Width : _window.Width,
+                    Height = maximized ? _normalSize.Height : _window.Height,
                     X = _window.Position.X,
                     Y = _window.Position.Y,
                     IsMaximized = _window.WindowState == WindowState.Maximized

@@ -405,9 +405,9 @@ namespace AlreVik.Desktop.Views
                         SettingsManager.UpdateGamePath(path);
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // Ignore persistence errors
+                    _progressDisplayManager?.UpdateStatus($"Could not save the game path: {ex.Message}", Color.FromRgb(244, 67, 54));
                 }
             }
         }

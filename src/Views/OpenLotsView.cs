@@ -98,8 +98,10 @@ namespace AlreVik.Desktop.Views
             _lotsPanel.Children.Add(loadingText);
 
             // The task is not awaited, so the view is returned at once with the loading text and
-            // the lots are filled in later on the UI thread.
-            LoadLotsAsync(loadingText);
+            // the lots are filled in later on the UI thread. It counts as loading, so a refresh
+            // made meanwhile does not add a second list.
+            _isLoading = true;
+            LoadLotsAsync(loadingText).ContinueWith(_ => _isLoading = false);
 
             var scrollViewer = new ScrollViewer
             {
@@ -301,6 +303,9 @@ namespace AlreVik.Desktop.Views
                 // Silent error handling
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
+                    // After Dispose there is no panel to show the error in.
+                    if (_disposed) return;
+
                     if (loadingText != null && _lotsPanel.Children.Contains(loadingText))
                         _lotsPanel.Children.Remove(loadingText);
 

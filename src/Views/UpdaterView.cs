@@ -409,9 +409,10 @@ namespace AlreVik.Desktop.Views
                         SettingsManager.UpdateGamePath(path);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Swallow settings save errors
+                    _progressDisplayManager?.UpdateStatus($"Could not save the game path: {ex.Message}", 
+                        Color.FromRgb(244, 67, 54));
                 }
             }
         }

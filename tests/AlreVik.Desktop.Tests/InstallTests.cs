@@ -146,4 +146,54 @@ public class InstallTests : IDisposable
         Assert.Empty(_completions);
         Assert.False(controller.IsOperationInProgress);
     }
+
+    [Fact]
+    public async Task ExtractionReportsItsEndAndWritesEveryEntryOnEachRun()
+    {
+        var zip = Path.Combine(TestEnvironment.NewFolder("zip"), "client.zip");
+        TestEnvironment.WriteZip(zip, Enumerable.Range(0, 60).Select(i => ($"XSO Client/file{i}.txt", $"{i}")).ToArray());
+        var extraction = new ExtractionService();
+        var reports = new List<ExtractionProgressEventArgs>();
+        extraction.ExtractionProgress += (s, e) => reports.Add(e);
+        var previous = SynchronizationContext.Current;
+        // Reports are delivered as they are posted, so the order seen is the order of the run.
+        SynchronizationContext.SetSynchronizationContext(new InlineContext());
+        try
+        {
+            var first = TestEnvironment.NewFolder("extract");
+            Assert.True((await extraction.ExtractFileAsync(zip, first, new ExtractionStrategy { OverwriteExisting = true })).Success);
+            Assert.Equal(61, reports[^1].ProcessedEntries);
+            Assert.Equal(reports[^1].TotalEntries, reports[^1].ProcessedEntries);
+
+            // A direct update after a finished run still extracts.
+            var client = TestEnvironment.NewFolder("client");
+            using (var stream = File.OpenRead(zip))
+                await extraction.ExtractDirectlyToXSOClientAsync(stream, client, null, CancellationToken.None);
+            Assert.Equal("59", File.ReadAllText(Path.Combine(client, "file59.txt")));
+
+            // Silencing the reports mid-run leaves the rest of the entries to be written.
+            var second = TestEnvironment.NewFolder("extract");
+            extraction.ExtractionProgress += (s, e) => extraction.StopProgressReporting();
+            Assert.True((await extraction.ExtractFileAsync(zip, second, new ExtractionStrategy { OverwriteExisting = true })).Success);
+            Assert.Equal(61, Directory.GetFiles(Path.Combine(second, "XSO Client")).Length);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    /// <summary>
+    /// Runs each posted callback at once on the posting thread, and stays current while it runs.
+    /// </summary>
+    private sealed class InlineContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            var prior = Current;
+            SetSynchronizationContext(this);
+            try { d(state); }
+            finally { SetSynchronizationContext(prior); }
+        }
+    }
 }

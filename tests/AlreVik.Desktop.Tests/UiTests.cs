@@ -1,6 +1,7 @@
 using AlreVik.Desktop.Models;
 using AlreVik.Desktop.Services;
 using AlreVik.Desktop.Views;
+using AlreVik.Desktop.Views.Components;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
@@ -112,8 +113,11 @@ public class UiTests
         Assert.Equal(270, ((Panel)((Grid)window.Content!).Children[0]).Width);
 
         window.Width = 1300;
+        window.WindowState = WindowState.Maximized;
+        window.Width = 1600;
         window.Close();
         Assert.Contains("\"Width\": 1300", File.ReadAllText(stateFile));
+        Assert.Contains("\"IsMaximized\": true", File.ReadAllText(stateFile));
         File.Delete(stateFile);
     }
 
@@ -130,6 +134,33 @@ public class UiTests
         use3D.IsChecked = false;
         Assert.Contains("\"Use3DMode\": false", File.ReadAllText(SettingsManager.SettingsPath));
         Assert.Equal(2, saved);
+
+        // A settings file that another process holds locked at load keeps its settings.
+        SettingsManager.UpdateSettings(settings => settings.Use3DMode = true);
+        using (new FileStream(SettingsManager.SettingsPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            SettingsManager.LoadSettings();
+        SettingsManager.LoadSettings();
+        Assert.True(SettingsManager.Settings.Use3DMode);
+        SettingsManager.UpdateSettings(settings => settings.Use3DMode = false);
+    }
+
+    [AvaloniaFact]
+    public async Task ProgressShowsForAnOperationStartedRightAfterACancel()
+    {
+        var progress = new ProgressDisplayManager();
+        progress.CreateProgressBar();
+        var panel = progress.CreateProgressInfoPanel();
+        progress.StartOperation();
+        progress.HandleCancellation();
+        progress.StartOperation();
+
+        await Task.Delay(2000);
+        Dispatcher.UIThread.RunJobs();
+        progress.OnDownloadProgress(new DownloadProgressEventArgs { BytesReceived = 50, TotalBytesToReceive = 100 });
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.StartsWith("Downloading game...", Texts(panel).First());
+        progress.Dispose();
     }
 
     [AvaloniaFact]
@@ -163,11 +194,13 @@ public class UiTests
         var view = new OpenLotsView(new ServerStatusService());
         var content = view.CreateContent();
 
-        await view.RefreshFromServer();
+        while (Texts(content).Contains("Loading open lots..."))
+            await Task.Delay(10);
         Assert.Contains("Club", Texts(content));
         Assert.Contains("Sims inside: 4", Texts(content));
 
         File.WriteAllText(Path.Combine(data, "lots.json"), "[]");
+        await Task.Delay(200); // the first load is marked done just after it shows its lots
         await view.RefreshFromServer();
         Assert.Contains("No active lots at the moment.", Texts(content));
         Assert.DoesNotContain("Club", Texts(content));

@@ -246,12 +246,13 @@ namespace AlreVik.Desktop.Views.Components
                     _downloadSpeedText.Text = e.FormattedSpeed;
                     
                     // A zero or negative estimate means no rate is known yet. Under one hour the
-                    // hours field is left out, so 0:12:34 shows as 12:34.
+                    // hours field is left out, so 0:12:34 shows as 12:34; from one hour on it
+                    // counts whole hours, days included, so 25 hours shows as 25:00:00.
                     if (e.EstimatedTimeRemaining > TimeSpan.Zero)
                     {
                         if (e.EstimatedTimeRemaining.TotalHours >= 1)
                         {
-                            _downloadTimeText.Text = $"ETA: {e.EstimatedTimeRemaining:h\\:mm\\:ss}";
+                            _downloadTimeText.Text = $"ETA: {(int)e.EstimatedTimeRemaining.TotalHours}:{e.EstimatedTimeRemaining:mm\\:ss}";
                         }
                         else
                         {
@@ -473,7 +474,8 @@ namespace AlreVik.Desktop.Views.Components
         /// <summary>
         /// The phase flags reset and the timer stops at once. The UI returns to the ready text
         /// after 1.5 seconds, so the user can still see the last state briefly. The delay runs on
-        /// the thread pool, and the reset is marshalled back to the UI thread.
+        /// the thread pool, and the reset is marshalled back to the UI thread; it is skipped when
+        /// a new operation has started in the meantime.
         /// </summary>
         public void HandleCancellation()
         {
@@ -500,7 +502,8 @@ namespace AlreVik.Desktop.Views.Components
                     await Dispatcher.UIThread.InvokeAsync(() => {
                         try
                         {
-                            ResetToReadyState();
+                            if (_operationCancelled)
+                                ResetToReadyState();
                         }
                         catch (Exception)
                         {
@@ -831,7 +834,11 @@ namespace AlreVik.Desktop.Views.Components
                     }
                     else if ((DateTime.UtcNow - _operationStartTime).TotalMinutes > MAX_OPERATION_TIMEOUT_MINUTES)
                     {
-                        shouldStopMonitoring = true;
+                        // Only the watchdog stops; the operation goes on and its own events still
+                        // show its progress and completion.
+                        _completionDetectionTimer?.Dispose();
+                        _completionDetectionTimer = null;
+                        return;
                     }
                     else if (!_showingFinalMessage && _operationInProgress && !_operationCancelled)
                     {
