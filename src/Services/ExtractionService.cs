@@ -726,9 +726,6 @@ public class ExtractionService
     /// </summary>
     public async Task ExtractDirectlyToXSOClientAsync(Stream zipStream, string xsoClientPath, IProgress<ExtractionProgressEventArgs>? progress, CancellationToken cancellationToken)
     {
-        // UpdateInPlace and ExtractBothFolders are set here, but the path logic reaches the
-        // TargetIsXSOClientFolder branch first. OverwriteExisting turns off the duplicate-folder
-        // skip and replaces existing files.
         // A stop or completion left over from an earlier run would otherwise end this one at its
         // first entry.
         lock (_progressLock)
@@ -737,6 +734,9 @@ public class ExtractionService
             _extractionCompleted = false;
         }
 
+        // UpdateInPlace and ExtractBothFolders are set here, but the path logic reaches the
+        // TargetIsXSOClientFolder branch first. OverwriteExisting turns off the duplicate-folder
+        // skip and replaces existing files.
         var strategy = new ExtractionStrategy
         {
             RemoveRootPrefix = true,        // Remove XSO Client/ prefix from extracted files - THIS IS KEY
