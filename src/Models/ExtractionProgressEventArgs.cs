@@ -144,7 +144,7 @@ namespace AlreVik.Desktop.Models
             {
                 if (EstimatedTimeRemaining.TotalHours >= 1)
                 {
-                    status += $" - ETA: {EstimatedTimeRemaining:h\\:mm\\:ss}";
+                    status += $" - ETA: {(int)EstimatedTimeRemaining.TotalHours}:{EstimatedTimeRemaining:mm\\:ss}";
                 }
                 else
                 {
