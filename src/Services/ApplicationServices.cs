@@ -285,7 +285,10 @@ namespace AlreVik.Desktop.Services
             // Unlike HandleWindowResize below, this skips the ShouldHandleResize check.
             var scalingChanged = await _windowManager.HandleWindowResize();
             if (scalingChanged)
+            {
+                // Recreate UI factory with new scaling
                 _uiFactory = new UIComponentFactory(_windowManager.CurrentScaling);
+            }
             return scalingChanged;
         }
 
@@ -350,17 +353,7 @@ namespace AlreVik.Desktop.Services
             if (!_windowManager.ShouldHandleResize())
                 return false;
                 
-            var scalingChanged = await _windowManager.HandleWindowResize();
-            
-            if (scalingChanged)
-            {
-                // Recreate UI factory with new scaling
-                _uiFactory = new UIComponentFactory(_windowManager.CurrentScaling);
-                
-                return true;
-            }
-            
-            return false;
+            return await HandleWindowResizeAsync();
         }
         
         #endregion
@@ -383,26 +376,6 @@ namespace AlreVik.Desktop.Services
                 return false;
             }
         }
-        
-        #endregion
-        
-        #region Helper Methods
-        
-        /// <summary>
-        /// Save settings to persistent storage
-        /// </summary>
-        private void SaveSettings()
-        {
-            try
-            {
-                SettingsManager.SaveSettings();
-            }
-            catch (Exception)
-            {
-                // Handle settings save error silently
-            }
-        }
-        
         
         #endregion
         

@@ -220,7 +220,7 @@ namespace AlreVik.Desktop.Services
                     Height = maximized ? _normalSize.Height : _window.Height,
                     X = _window.Position.X,
                     Y = _window.Position.Y,
-                    IsMaximized = _window.WindowState == WindowState.Maximized
+                    IsMaximized = maximized
                 };
 
                 // Creates the folder if it is not there, so the first save on a new machine does
